@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DenDesk.Windows;
+
+public partial class App : Application
+{
+}
