@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using DenDesk.Core;
 
 namespace DenDesk.Windows;
@@ -16,7 +17,10 @@ public partial class MainWindow : Window
     private readonly LaunchService _launch = new();
     private readonly ShellIconService _icons = new();
     private readonly DesktopShortcutScanner _scanner = new();
+    private readonly DesktopPresenceService _presence = new();
+    private readonly Dictionary<string, FrameworkElement> _categoryViews = new();
     private readonly AppConfiguration _configuration;
+    private HotKeyService? _hotKeys;
 
     public MainWindow()
     {
@@ -24,11 +28,50 @@ public partial class MainWindow : Window
         _import = new ShortcutImportService(_shortcutBackup);
         _configuration = _store.Load();
         ShowCategories();
+        SourceInitialized += (_, _) => RegisterHotKeys();
+        // Started on the UI thread, whose message loop the WinEvent hook needs.
+        Loaded += (_, _) =>
+        {
+            _presence.DesktopActivityChanged += (_, isDesktop) => Dispatcher.InvokeAsync(() => { if (isDesktop) Show(); else Hide(); });
+            _presence.Start();
+        };
+        // Disposed while the handle still exists, so the hotkeys are unregistered from it.
+        Closing += (_, _) => { _hotKeys?.Dispose(); _presence.Dispose(); };
+    }
+
+    private nint Handle => new WindowInteropHelper(this).Handle;
+
+    private void RegisterHotKeys()
+    {
+        _hotKeys = new HotKeyService(Handle);
+        _hotKeys.Triggered += (_, categoryId) =>
+        {
+            Show();
+            Activate();
+            if (_categoryViews.TryGetValue(categoryId, out var view)) view.BringIntoView();
+        };
+        foreach (var category in _configuration.Categories.Where(c => !string.IsNullOrWhiteSpace(c.HotKey)))
+            _hotKeys.Register(category.Id, category.HotKey);
+    }
+
+    private void ApplyHotKey(CategoryConfiguration category, string gesture)
+    {
+        if (!HotKeyService.IsSupportedGesture(gesture)) { ShowMessage("Нужны Ctrl, Alt и клавиша, например Ctrl+Alt+D."); return; }
+        // The window's own registrations are released first, so they do not count as taken.
+        _hotKeys?.Dispose();
+        if (HotKeyService.CanRegister(Handle, gesture))
+        {
+            category.HotKey = gesture;
+            _store.Save(_configuration);
+        }
+        else ShowMessage("Это сочетание уже занято другой программой.");
+        RegisterHotKeys();
     }
 
     private void ShowCategories()
     {
         CategoriesPanel.Children.Clear();
+        _categoryViews.Clear();
         foreach (var category in _configuration.Categories)
         {
             var items = new ListBox { MinHeight = 48 };
@@ -41,9 +84,17 @@ public partial class MainWindow : Window
                 entry.MouseDoubleClick += (_, _) => Launch(item);
                 items.Items.Add(entry);
             }
-            var view = new GroupBox { Header = new TextBlock { Text = category.Name, FontWeight = FontWeights.Bold }, Content = items, AllowDrop = true, Margin = new Thickness(0, 0, 0, 8) };
+            var hotKey = new TextBox { Text = category.HotKey, Width = 120, Margin = new Thickness(8, 0, 4, 0) };
+            var assign = new Button { Content = "Назначить", Padding = new Thickness(6, 0, 6, 0) };
+            assign.Click += (_, _) => ApplyHotKey(category, hotKey.Text.Trim());
+            var header = new StackPanel { Orientation = Orientation.Horizontal };
+            header.Children.Add(new TextBlock { Text = category.Name, FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
+            header.Children.Add(hotKey);
+            header.Children.Add(assign);
+            var view = new GroupBox { Header = header, Content = items, AllowDrop = true, Margin = new Thickness(0, 0, 0, 8) };
             view.Drop += (_, e) => ImportDropped(category, e);
             CategoriesPanel.Children.Add(view);
+            _categoryViews[category.Id] = view;
         }
     }
 
