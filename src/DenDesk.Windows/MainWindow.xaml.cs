@@ -127,9 +127,9 @@ public partial class MainWindow : Window
     private void RestoreShortcut(LaunchItem item, ShortcutBackupRecord record)
     {
         var result = _shortcutBackup.Restore(record);
-        if (!result.Restored || result.RestoredPath is null) { ShowMessage(result.Error); return; }
+        if (!result.Restored) { ShowMessage(result.Error); return; }
         _configuration.ShortcutBackups.Remove(record);
-        item.Target = result.RestoredPath;
+        item.Target = result.RestoredPath!;
         SaveAndShow();
     }
 

@@ -8,13 +8,14 @@ public sealed class ShortcutTests : TemporaryFolderTest
     private readonly string _desktop;
     private readonly string _backup;
     private readonly ShortcutBackupService _shortcutBackup;
-    private readonly AppConfiguration _configuration = new ConfigurationStore("missing.json").Load();
+    private readonly AppConfiguration _configuration;
 
     public ShortcutTests()
     {
         _desktop = Directory.CreateDirectory(Path.Combine(Root, "Desktop")).FullName;
         _backup = Path.Combine(Root, "Backup");
         _shortcutBackup = new ShortcutBackupService(_backup, [_desktop]);
+        _configuration = new ConfigurationStore(Path.Combine(Root, "settings.json")).Load();
     }
 
     private CategoryConfiguration Browsers => _configuration.Categories.First(c => c.Id == "browsers");
