@@ -78,10 +78,14 @@ public sealed class DesktopPresenceService : IDisposable
     private void Publish(bool isDesktop)
     {
         // Only changes are raised: the nullable start value means the first evaluation always
-        // publishes.
-        if (_lastPublishedState == isDesktop) return;
-        _lastPublishedState = isDesktop;
-        DesktopActivityChanged?.Invoke(this, isDesktop);
+        // publishes. The hook thread and the recheck timer both get here, so the check, the set
+        // and the raise happen under one lock and subscribers see the changes in order.
+        lock (_gate)
+        {
+            if (_lastPublishedState == isDesktop) return;
+            _lastPublishedState = isDesktop;
+            DesktopActivityChanged?.Invoke(this, isDesktop);
+        }
     }
 
     private bool IsOwnWindow(nint hwnd)

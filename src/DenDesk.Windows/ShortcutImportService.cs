@@ -112,8 +112,8 @@ public sealed class ShortcutImportService
                 continue;
             }
             // Trailing separator is removed so a dropped folder is named after itself instead of
-            // getting an empty name.
-            var name = Path.GetFileNameWithoutExtension(desktopPath.TrimEnd(Path.DirectorySeparatorChar));
+            // getting an empty name; a folder keeps its whole name, dots included.
+            var name = Directory.Exists(desktopPath) ? Path.GetFileName(desktopPath.TrimEnd(Path.DirectorySeparatorChar)) : Path.GetFileNameWithoutExtension(desktopPath);
             var item = new LaunchItem { Name = name, Target = desktopPath };
             category.Items.Add(item);
 
