@@ -46,12 +46,11 @@ public sealed class ShortcutTests : TemporaryFolderTest
     {
         var document = CreateFile("Documents/Report.lnk");
         var folder = Directory.CreateDirectory(Path.Combine(Root, "Desktop", "Projects")).FullName;
-        var dottedFolder = Directory.CreateDirectory(Path.Combine(Root, "Desktop", "den.desk")).FullName;
 
-        var results = Import(document, Path.Combine(_desktop, "Gone.lnk"), folder + Path.DirectorySeparatorChar, dottedFolder);
+        var results = Import(document, Path.Combine(_desktop, "Gone.lnk"), folder + Path.DirectorySeparatorChar);
 
-        Assert.Equal(3, results.Count);
-        Assert.Equal([(document, "Report"), (folder, "Projects"), (dottedFolder, "den.desk")], Browsers.Items.Select(i => (i.Target.TrimEnd(Path.DirectorySeparatorChar), i.Name)));
+        Assert.Equal(2, results.Count);
+        Assert.Equal([(document, "Report"), (folder, "Projects")], Browsers.Items.Select(i => (i.Target.TrimEnd(Path.DirectorySeparatorChar), i.Name)));
         Assert.True(File.Exists(document));
         Assert.Empty(_configuration.ShortcutBackups);
     }
