@@ -1,8 +1,4 @@
-using System.ComponentModel;
 using System.IO;
-using System.Runtime.CompilerServices;
-using System.Windows;
-using Microsoft.Win32;
 using DenDesk.Core;
 
 namespace DenDesk.Windows;
