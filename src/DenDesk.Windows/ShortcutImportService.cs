@@ -42,13 +42,13 @@ public sealed class ShortcutImportService
             var previousBackup = configuration.ShortcutBackups.FirstOrDefault(b => PathsEqual(b.OriginalPath, desktopPath));
             if (previousBackup is not null && shortcutBackup.IsDesktopShortcut(desktopPath))
             {
-                var backupTarget = allItems.FirstOrDefault(i => i.Id == previousBackup.ItemId);
-                var itemWasAdded = backupTarget is null;
+                var linkedItem = allItems.FirstOrDefault(i => i.Id == previousBackup.ItemId);
+                var itemWasAdded = linkedItem is null;
                 // The item may have been deleted since the backup was made; it is recreated under
                 // the recorded Id so the backup record stays linked to it.
-                if (backupTarget is null)
+                if (linkedItem is null)
                 {
-                    backupTarget = new LaunchItem
+                    linkedItem = new LaunchItem
                     {
                         Id = previousBackup.ItemId,
                         Name = Path.GetFileNameWithoutExtension(desktopPath),
@@ -59,29 +59,29 @@ public sealed class ShortcutImportService
                 // a failed re-link leaves the category unchanged.
                 if (itemWasAdded)
                 {
-                    category.Items.Add(backupTarget);
+                    category.Items.Add(linkedItem);
                 }
 
-                var previousTarget = backupTarget.Target;
-                var backup = shortcutBackup.BackupIfDesktopShortcut(desktopPath, backupTarget.Id);
+                var previousTarget = linkedItem.Target;
+                var backup = shortcutBackup.BackupIfDesktopShortcut(desktopPath, linkedItem.Id);
                 if (backup.Moved && backup.Record is not null)
                 {
                     // The old record is replaced, not kept, so only one backup per original path
                     // stays in the list.
                     configuration.ShortcutBackups.Remove(previousBackup);
                     configuration.ShortcutBackups.Add(backup.Record);
-                    backupTarget.Target = backup.ActivePath;
-                    results.Add(new ShortcutImportResult(category, backupTarget, backup.Record, null, itemWasAdded, previousBackup, previousTarget, true));
+                    linkedItem.Target = backup.ActivePath;
+                    results.Add(new ShortcutImportResult(category, linkedItem, backup.Record, null, itemWasAdded, previousBackup, previousTarget, true));
                 }
                 else
                 {
                     if (itemWasAdded)
                     {
-                        category.Items.Remove(backupTarget);
+                        category.Items.Remove(linkedItem);
                     }
                     // The result reports the item as not added and unchanged, even when it had to
                     // be recreated.
-                    results.Add(new ShortcutImportResult(category, backupTarget, null, backup.Error ?? "Ярлык уже есть в DEN DESK, но его новую копию не удалось убрать с рабочего стола.", false, null, previousTarget, false));
+                    results.Add(new ShortcutImportResult(category, linkedItem, null, backup.Error ?? "Ярлык уже есть в DEN DESK, но его новую копию не удалось убрать с рабочего стола.", false, null, previousTarget, false));
                 }
                 continue;
             }
