@@ -54,9 +54,9 @@ public sealed class HotKeyService : IDisposable
     private nint WindowProc(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
     {
         // 0x0312 is WM_HOTKEY, and wParam carries the id passed to RegisterHotKey.
-        if (msg == 0x0312 && _ids.TryGetValue(wParam.ToInt32(), out var id))
+        if (msg == 0x0312 && _ids.TryGetValue(wParam.ToInt32(), out var categoryId))
         {
-            Triggered?.Invoke(this, id);
+            Triggered?.Invoke(this, categoryId);
             handled = true;
         }
         return nint.Zero;
