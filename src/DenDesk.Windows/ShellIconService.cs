@@ -24,12 +24,11 @@ public sealed class ShellIconService
         ImageSource? source = null;
         try
         {
-            var attributes = FileAttributes.Normal;
             var flags = ShgfiIcon | ShgfiLargeIcon;
-            // When the path is missing, the icon is chosen from the extension alone, with the
-            // given attributes.
+            // When the path is missing, the icon is chosen from the extension alone, as for a
+            // normal file.
             if (!File.Exists(path) && !Directory.Exists(path)) flags |= ShgfiUseFileAttributes;
-            var result = SHGetFileInfo(path, attributes, out var info, (uint)Marshal.SizeOf<ShFileInfo>(), flags);
+            var result = SHGetFileInfo(path, FileAttributes.Normal, out var info, (uint)Marshal.SizeOf<ShFileInfo>(), flags);
             if (result != nint.Zero && info.Icon != nint.Zero)
             {
                 source = Imaging.CreateBitmapSourceFromHIcon(info.Icon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
